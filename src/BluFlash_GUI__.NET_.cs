@@ -1,4 +1,4 @@
-using MightyHID;
+using Mighty.HID;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

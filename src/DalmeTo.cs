@@ -1,5 +1,5 @@
 using Microsoft.Win32.SafeHandles;
-using MightyHID;
+using Mighty.HID;
 using System;
 using System.Linq;
 using System.Windows.Forms;

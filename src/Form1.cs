@@ -902,11 +902,11 @@ namespace DalmeTo
                 // the subtask id, and prints the bytes from 7 on except the last five.
                 string TaskName = Enum.GetName(typeof(MinFrameBuilder.taskIDs), frame[3]);
                 string SubTaskIdName = "";
-                if (frame[3] == (byte)MinFrameBuilder.taskIDs.FLASH_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.FlashSubtaskIDs), frame[6]); }
-                if (frame[3] == (byte)MinFrameBuilder.taskIDs.MISC_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.MISCSubtaskIDs), frame[6]); }
-                if (frame[3] == (byte)MinFrameBuilder.taskIDs.NOR_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.NORSubtaskIDs), frame[6]); }
-                if (frame[3] == (byte)MinFrameBuilder.taskIDs.RTX_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.RTXSubtaskIDs), frame[6]); }
-                if (frame[3] == (byte)MinFrameBuilder.taskIDs.UI_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.UISubtaskIDs), frame[6]); }
+                if (frame[3] == (byte)MinFrameBuilder.taskIDs.TASK_FLASH) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.FlashSubtaskIDs), frame[6]); }
+                if (frame[3] == (byte)MinFrameBuilder.taskIDs.TASK_MISC) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.MISCSubtaskIDs), frame[6]); }
+                if (frame[3] == (byte)MinFrameBuilder.taskIDs.TASK_NOR) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.NORSubtaskIDs), frame[6]); }
+                if (frame[3] == (byte)MinFrameBuilder.taskIDs.TASK_RTX) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.RTXSubtaskIDs), frame[6]); }
+                if (frame[3] == (byte)MinFrameBuilder.taskIDs.TASK_UI) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.UISubtaskIDs), frame[6]); }
                 string SubTaskIndexMask = Enum.GetName(typeof(MinFrameBuilder.SubtaskIDMasks), frame[5]);
                 logWriter.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss ") + "TX: " + SubTaskIdName + " " + SubTaskIndexMask + " " + BitConverter.ToString(frame, 7, frame.Length - 12));
             }
@@ -1000,11 +1000,11 @@ namespace DalmeTo
             {
                 string TaskName = Enum.GetName(typeof(MinFrameBuilder.taskIDs), e.TaskId);
                 string SubTaskIdName = "";
-                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.FLASH_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.FlashSubtaskIDs), e.SubTaskId);}
-                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.MISC_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.MISCSubtaskIDs), e.SubTaskId); }
-                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.NOR_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.NORSubtaskIDs), e.SubTaskId); }
-                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.RTX_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.RTXSubtaskIDs), e.SubTaskId); }
-                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.UI_TASK_ID) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.UISubtaskIDs), e.SubTaskId); }
+                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_FLASH) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.FlashSubtaskIDs), e.SubTaskId);}
+                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_MISC) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.MISCSubtaskIDs), e.SubTaskId); }
+                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_NOR) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.NORSubtaskIDs), e.SubTaskId); }
+                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_RTX) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.RTXSubtaskIDs), e.SubTaskId); }
+                if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_UI) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.UISubtaskIDs), e.SubTaskId); }
                 string SubTaskIndexMask = Enum.GetName(typeof(MinFrameBuilder.SubtaskIDMasks), e.SubTaskIdMask);
                 // The first two payload bytes are left out of the hex dump.
                 logWriter.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss ") + "RX: " + SubTaskIdName + " " + SubTaskIndexMask + " " + BitConverter.ToString(e.Payload.ToArray(),2, e.Payload.Length - 2));

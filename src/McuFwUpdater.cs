@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
+using TASK_IDS = DalmeTo.MinFrameBuilder.taskIDs;
 
 namespace DalmeTo
 {

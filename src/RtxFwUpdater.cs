@@ -360,7 +360,7 @@ namespace DalmeTo
                         // This starts at the largest value so the loop leaves the lowest block
                         // start address as the first address for the checksum.
                         crc_addr = UInt32.MaxValue;
-                        for (i = 0; i < (ulong)fwufile.block_count; i++)
+                        for (i = 0; i < fwufile.block_count; i++)
                         {
                             updateBlock[i].StartAddr = fwufile.data[i].address;
                             updateBlock[i].Size = fwufile.data[i].size;
@@ -616,7 +616,7 @@ namespace DalmeTo
                             // No AUX
                             upperAddr = UInt32.MaxValue;
                         }
-                        for (int i = 0; i < (ulong)file.block_count; i++)
+                        for (int i = 0; i < file.block_count; i++)
                         {
                             if (file.data[i].address < endLower || file.data[i].address + file.data[i].size > upperAddr)
                             {
@@ -675,7 +675,7 @@ namespace DalmeTo
             uint actYet = 0;
             if (file != null)
             {
-                for (int i = 0; i < (ulong)file.block_count; i++)
+                for (int i = 0; i < file.block_count; i++)
                 {
                     uint startAddr = file.data[i].address;
                     uint size = file.data[i].size;

@@ -31,6 +31,7 @@ namespace DalmeTo
             ReportProgress = progressCallback;
             UpdateFinished = updateFinished;
             retryCount = 0;
+            timeoutTimer.Elapsed += OnTimeoutTimerElapsed;
             min = Min;
             // Handlers left from an earlier user of the shared MIN instance are cleared, so
             // replies reach only this collector.
@@ -84,6 +85,7 @@ namespace DalmeTo
             else
             {
                 // Non-hub products stop here, so their Dante info stays not present.
+                timeoutTimer.Stop();
                 UpdateFinished(true, false);
             }
         }
@@ -127,6 +129,7 @@ namespace DalmeTo
                     calberenDevice.danteDeviceInfo.channelCount = DanteDeviceInfo.DANTE_CHANNEL_COUNT.TWO_CHANNEL;
                 else if (modelID == "Ultimo4X")
                     calberenDevice.danteDeviceInfo.channelCount = DanteDeviceInfo.DANTE_CHANNEL_COUNT.FOUR_CHANNEL;
+                timeoutTimer.Stop();
                 UpdateFinished(true, false);
             }
             else
@@ -142,7 +145,10 @@ namespace DalmeTo
                     MIN.min_send_frame(ref min.Ctx, 5, MinPayload, (byte)MinPayload.Length);
                 }
                 else
+                {
+                    timeoutTimer.Stop();
                     UpdateFinished(false, false);
+                }
             }
         }
 
@@ -154,6 +160,7 @@ namespace DalmeTo
             if (payload[2] == 5)
             {
                 calberenDevice.danteDeviceInfo.present = false;
+                timeoutTimer.Stop();
                 UpdateFinished(true, false);
             }
         }

@@ -835,7 +835,7 @@ namespace DalmeTo
                     }
                     // Controls stay disabled until FirmwareUpdateFinished re-enables them.
                     DisableControls();
-                    StartFileUpdate(ActiveDevice, GetNextFirmwareFile(ActiveDevice, firmware_Pack));
+                    new CalberenDeviceInfoCollector(ActiveDevice, min, DisplayText, setProgressImage, DeviceInfoCollectionFinished).CollectInfo();
                 }
                 else
                 {

@@ -1,6 +1,8 @@
 // Stand-in for the MightyHID library (namespace Mighty.HID), which lists and opens USB HID devices
-// and moves 64-byte reports. This machine has no such device, so Browse finds none and Open fails.
+// and moves 64-byte reports. Its devices are the hub stand-ins of HubStandIn.cs.
 using System.IO;
+using System.Linq;
+using Stubs;
 
 namespace Mighty.HID
 {
@@ -28,29 +30,41 @@ namespace Mighty.HID
     {
         public static HIDInfo[] Browse()
         {
-            return new HIDInfo[0];
+            return HubStandIn.Plugged.Select(hub => hub.Info).ToArray();
         }
     }
 
     public class HIDDev
     {
+        private HubStandIn.Connection connection;
+
         public bool Open(HIDInfo info)
         {
-            return false;
+            connection = HubStandIn.Connect(info.Path);
+            return connection != null;
         }
 
         public void Write(byte[] report)
         {
-            throw new IOException("HID device is not open");
+            Connected().Write(report);
         }
 
+        /// <summary>
+        /// Blocks for the device's next report; throws once the device is closed or gone.
+        /// </summary>
         public void Read(byte[] report)
         {
-            throw new IOException("HID device is not open");
+            Connected().Read(report);
         }
 
         public void Close()
         {
+            connection?.Close();
+        }
+
+        private HubStandIn.Connection Connected()
+        {
+            return connection ?? throw new IOException("HID device is not open");
         }
     }
 }

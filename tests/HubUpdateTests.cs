@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DalmeTo;
+using Stubs;
+using Xunit;
+
+[Collection("Programmer window")]
+public sealed class HubUpdateTests : IDisposable
+{
+    private readonly ProgrammerWindow window;
+    private readonly HubStandIn hub;
+
+    public HubUpdateTests(ProgrammerWindow window)
+    {
+        this.window = window;
+        hub = HubStandIn.Plug("Calberen Hub DSP");
+        window.Refresh();
+    }
+
+    public void Dispose()
+    {
+        hub.Unplug();
+    }
+
+    private static byte[] Hex(params string[] records)
+    {
+        return Encoding.ASCII.GetBytes(string.Join("\n", records) + "\n:00000001FF\n");
+    }
+
+    /// <summary>
+    /// 96 bytes at 0x08020000: each record carries 16 bytes counting up from its first.
+    /// </summary>
+    private static readonly byte[] McuHex = Hex(new[] { ":020000040802F0" }.Concat(Enumerable.Range(0, 6).Select(r =>
+    {
+        byte[] record = new byte[] { 16, 0, (byte)(r * 16), 0 }.Concat(Enumerable.Range(r * 16, 16).Select(b => (byte)b)).ToArray();
+        return ":" + BitConverter.ToString(record).Replace("-", "") + ((byte)-record.Sum(b => b)).ToString("X2");
+    })).ToArray());
+
+    [Fact]
+    public void TheDeviceListShowsAPluggedHub()
+    {
+        Assert.Contains("Calberen Hub DSP (" + hub.Info.SerialNumber + ")", window.Devices);
+    }
+
+    [Fact]
+    public void AnMcuFileIsWrittenAndTheHubReconnects()
+    {
+        string log = window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Contains("MCU firmware version 2.1", log);
+        Assert.Contains("RTX firmware version 1.73", log);
+        Assert.Contains("Resetting device", log);
+        Assert.Equal("Device firmware is up to date ", window.Status);
+        Assert.Equal(Enumerable.Range(0, 96).Select(b => (byte)b), Enumerable.Range(0, 96).Select(b => hub.ActiveBank[0x08020000u + (uint)b]));
+    }
+
+    [Fact]
+    public void AHubUnpluggedDuringTheMcuFileFailsTheRun()
+    {
+        int writes = 0;
+        hub.FrameReceived += (task, payload) =>
+        {
+            if (task == (byte)MinFrameBuilder.taskIDs.TASK_FLASH && payload[1] == (byte)MinFrameBuilder.FlashSubtaskIDs.TASK_FLASH_WRITE_INACTIVE_BANK && ++writes == 2)
+            {
+                hub.Unplug();
+            }
+        };
+
+        window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Equal("Programming failed ", window.Status);
+    }
+
+    [Fact]
+    public void AFileForAnotherProductIsPassedOver()
+    {
+        string log = window.Update(Packs.Write(Packs.File("clip.hex", DESTINATION.MCU, 3, 0, McuHex, product: (uint)PRODUCT_TYPE.CLIP)));
+
+        Assert.Contains("No more files in firmware pack", log);
+        Assert.DoesNotContain("Erasing MCU flash memory", log);
+        Assert.Empty(hub.ActiveBank);
+    }
+
+    [Fact]
+    public void WithNoHubPluggedInUpdateSaysSo()
+    {
+        hub.Unplug();
+        window.Refresh();
+
+        window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Equal("No Calberen devices detected", window.Status);
+    }
+}

@@ -1,6 +1,6 @@
 // Stand-in for a Calberen Hub or Hub DSP, the USB HID device that the program updates. It is not the
 // device's firmware: it keeps the state that the program reads and writes (the MCU's two flash banks,
-// an RTX module and, on the Hub DSP, a Dante module) and answers the MIN frames it receives in
+// eight external flash files, an RTX module and, on the Hub DSP, a Dante module) and answers the MIN frames it receives in
 // Form1's report layout (report id 1, a count, up to 62 MIN bytes) from that state.
 // Which hubs are plugged in at start comes from the environment variable CALBEREN_HUBS, a
 // comma-separated list of product names ("Calberen Hub", "Calberen Hub DSP"); none when it is
@@ -21,7 +21,7 @@ namespace Stubs
         public const string PluggedHubsVariable = "CALBEREN_HUBS";
 
         // MIN ids are the tasks; payload byte 0 is the type and byte 1 the subtask.
-        internal const byte TaskRtx = 0x01, TaskFlash = 0x02, TaskMisc = 0x05;
+        internal const byte TaskRtx = 0x01, TaskFlash = 0x02, TaskNor = 0x03, TaskMisc = 0x05;
         internal const byte Request = 0x10, Confirm = 0x80, Indication = 0xC0;
 
         private static readonly List<HubStandIn> plugged = new List<HubStandIn>();
@@ -53,6 +53,7 @@ namespace Stubs
         public byte[] McuVersion { get; set; } = { 2, 1 };
         public Dictionary<uint, byte> ActiveBank { get; private set; } = new Dictionary<uint, byte>();
         public Dictionary<uint, byte> InactiveBank { get; private set; } = new Dictionary<uint, byte>();
+        public FlashFile[] FlashFiles { get; } = Enumerable.Range(0, 8).Select(i => new FlashFile()).ToArray();
         public RtxModuleStandIn Rtx { get; } = new RtxModuleStandIn();
         public DanteModuleStandIn Dante { get; }
 
@@ -202,6 +203,9 @@ namespace Stubs
                 case TaskFlash:
                     HandleFlash(request);
                     break;
+                case TaskNor:
+                    HandleNor(request);
+                    break;
                 case TaskRtx:
                     Rtx.Handle(request, answer => Send(TaskRtx, answer));
                     break;
@@ -238,6 +242,73 @@ namespace Stubs
                     new Thread(Reset) { IsBackground = true }.Start();
                     break;
             }
+        }
+
+        /// <summary>
+        /// A file in the external flash: its bytes, and the checksum and true size written for it.
+        /// </summary>
+        public class FlashFile
+        {
+            public List<byte> Data { get; } = new List<byte>();
+            public uint Checksum { get; set; }
+            public uint TrueSize { get; set; }
+
+            /// <summary>
+            /// The CRC-32 of the first count stored bytes.
+            /// </summary>
+            internal uint Crc(int count)
+            {
+                return ~MinCodec.Crc32(Data.ToArray(), 0, Math.Min(count, Data.Count), 0xFFFFFFFF);
+            }
+        }
+
+        /// <summary>
+        /// The external flash requests carry the file index at byte 2.
+        /// </summary>
+        private void HandleNor(byte[] request)
+        {
+            FlashFile file = FlashFiles[request[2]];
+            byte status = 0;
+            switch (request[1])
+            {
+                case 0x09: // CALCULATE_CRC
+                    if (file.Data.Count == 0)
+                    {
+                        status = 1; // TASK_NOR_CFM_FAILURE
+                        break;
+                    }
+                    Send(TaskNor, Confirm, request[1], 0);
+                    Send(TaskNor, new byte[] { Indication, request[1], 0 }.Concat(BigEndianBytes(file.Crc(file.Data.Count))).ToArray());
+                    return;
+                case 0x05: // ERASE_FILE
+                    file.Data.Clear();
+                    break;
+                case 0x03: // WRITE_FILE: address at 3, count at 7, data from 8
+                    {
+                        int address = (int)BigEndian(request, 3);
+                        while (file.Data.Count < address + request[7])
+                        {
+                            file.Data.Add(0xFF);
+                        }
+                        for (int i = 0; i < request[7]; i++)
+                        {
+                            file.Data[address + i] = request[8 + i];
+                        }
+                        break;
+                    }
+                case 0x07: // WRITE_CHECKSUM
+                    file.Checksum = BigEndian(request, 3);
+                    break;
+                case 0x08: // WRITE_TRUE_FILE_SIZE
+                    file.TrueSize = BigEndian(request, 3);
+                    break;
+                case 0x06: // VERIFY_FILE
+                    status = file.Crc((int)file.TrueSize) == file.Checksum ? (byte)0 : (byte)7; // TASK_NOR_CRC_FAILURE
+                    break;
+                default:
+                    return;
+            }
+            Send(TaskNor, Confirm, request[1], status);
         }
 
         /// <summary>

@@ -84,6 +84,30 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void FlashFilesAreWrittenOnceAndThenFoundUpToDate()
+    {
+        byte[] first = Enumerable.Range(0, 300).Select(b => (byte)(b * 7)).ToArray();
+        byte[] second = Encoding.ASCII.GetBytes("external flash file three");
+        string pack = Packs.Write(Packs.File("file0.bin", DESTINATION.FLASH_FILE_0, 1, 0, first),
+                                  Packs.File("file3.bin", DESTINATION.FLASH_FILE_3, 1, 0, second));
+
+        string log = window.Update(pack);
+
+        Assert.Equal(2, log.Split('\n').Count(line => line.Trim() == "External flash file update finished"));
+        Assert.Equal(first, hub.FlashFiles[0].Data);
+        Assert.Equal(second, hub.FlashFiles[3].Data);
+        Assert.Equal("Device firmware is up to date ", window.Status);
+
+        int writes = 0;
+        hub.FrameReceived += (task, payload) => writes += task == (byte)MinFrameBuilder.taskIDs.TASK_NOR && payload[1] == (byte)MinFrameBuilder.NORSubtaskIDs.TASK_NOR_WRITE_FILE ? 1 : 0;
+        log = window.Update(pack);
+
+        Assert.Contains("External flash file 0 is up to date", log);
+        Assert.Contains("External flash file 3 is up to date", log);
+        Assert.Equal(0, writes);
+    }
+
+    [Fact]
     public void WithNoHubPluggedInUpdateSaysSo()
     {
         hub.Unplug();

@@ -108,6 +108,60 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void AudinateFirmwareWithAnotherVersionIsSentWhole()
+    {
+        byte[] firmware = Enumerable.Range(0, 1000).Select(b => (byte)(b % 251)).ToArray();
+
+        string log = window.Update(Packs.Write(Packs.File("dante.bin", DESTINATION.DANTE, 4, 2, firmware, protocol: 2, channelCount: 2)));
+
+        Assert.Contains("Audinate firmware update finished!", log);
+        Assert.Equal(firmware, hub.Dante.Firmware[0]);
+        Assert.Equal("Device firmware is up to date ", window.Status);
+    }
+
+    [Fact]
+    public void AudinateFirmwareOfTheModulesOwnVersionIsUpToDate()
+    {
+        uint[] version = hub.Dante.AudinateVersion;
+
+        string log = window.Update(Packs.Write(Packs.File("dante.bin", DESTINATION.DANTE, version[0], version[1], new byte[200], protocol: 2, channelCount: 2, bugFix: version[2], build: version[3])));
+
+        Assert.Contains("Audinate firmware is up to date", log);
+        Assert.Empty(hub.Dante.Firmware[0]);
+    }
+
+    [Fact]
+    public void DanteFirmwareForTheTwoChannelModuleIsPassedOver()
+    {
+        string log = window.Update(Packs.Write(Packs.File("dante.bin", DESTINATION.DANTE, 4, 2, new byte[200], protocol: 2, channelCount: 1)));
+
+        Assert.DoesNotContain("Audinate", log);
+        Assert.Contains("No more files in firmware pack", log);
+        Assert.Empty(hub.Dante.Firmware[0]);
+    }
+
+    [Fact]
+    public void APlainHubHasNoDanteModuleToUpdate()
+    {
+        hub.Unplug();
+        HubStandIn plain = HubStandIn.Plug("Calberen Hub");
+        try
+        {
+            window.Refresh();
+
+            string log = window.Update(Packs.Write(Packs.File("dante.bin", DESTINATION.DANTE, 4, 2, new byte[200], generation: (uint)GENERATION.GEN1, protocol: 2, channelCount: 2)));
+
+            Assert.Contains("Device info collection finished", log);
+            Assert.DoesNotContain("Audinate", log);
+            Assert.Equal("Device firmware is up to date ", window.Status);
+        }
+        finally
+        {
+            plain.Unplug();
+        }
+    }
+
+    [Fact]
     public void WithNoHubPluggedInUpdateSaysSo()
     {
         hub.Unplug();

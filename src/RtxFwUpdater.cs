@@ -602,10 +602,10 @@ namespace DalmeTo
                         {
                             return FwuFileMatch.MATCH_INVALID;
                         }
-                        // The lower end is the main range start plus the size of slot 1, not slot
-                        // 0. Every file block must lie at or above it and end at or before the aux
+                        // The lower end is the end of the main range, in slot 0. Every file block
+                        // must lie at or above it and end at or before the aux
                         // start, or anywhere when there is no aux image.
-                        UInt32 endLower = dev.range_start[0] + dev.range_size[1];
+                        UInt32 endLower = dev.range_start[0] + dev.range_size[0];
                         if (dev.device_id[1] != 0)
                         {
                             // Aux supported

@@ -162,6 +162,15 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void UpdateWithNoFileChosenSaysSo()
+    {
+        window.Update("");
+
+        Assert.Equal("Firmware file not found", window.Status);
+        Assert.Empty(hub.ActiveBank);
+    }
+
+    [Fact]
     public void WithNoHubPluggedInUpdateSaysSo()
     {
         hub.Unplug();

@@ -296,11 +296,15 @@ namespace DalmeTo
                     case DESTINATION.DANTE:
                         {
                             // DANTE files with any protocol other than 2 or 3 start no updater and
-                            // never call FileUpdateFinished, so the chain stops at such a file.
+                            // are passed over, so the chain goes on with the next file.
                             if (file.Header.Protocol == 2 || file.Header.Protocol == 3)
                             {
                                 DanteFwUpdater danteUpdater = new DanteFwUpdater(ActiveDevice, min, file, DisplayText, setProgressImage, FileUpdateFinished);
                                 danteUpdater.StartUpdate();
+                            }
+                            else
+                            {
+                                FileUpdateFinished(true, false);
                             }
                             break;
                         }
@@ -317,8 +321,9 @@ namespace DalmeTo
                             flashUpdater.StartUpdate();
                             break;
                         }
-                    // An unknown destination likewise starts nothing and the chain stops here.
+                    // An unknown destination likewise starts nothing and is passed over.
                     default:
+                        FileUpdateFinished(true, false);
                         break;
                 }
                 return;

@@ -141,6 +141,19 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void DanteFileOfAnotherProtocolIsPassedOverAndThePackGoesOn()
+    {
+        byte[] flash = Encoding.ASCII.GetBytes("after the dante file");
+
+        string log = window.Update(Packs.Write(Packs.File("dante.bin", DESTINATION.DANTE, 4, 2, new byte[200], protocol: 1, channelCount: 2),
+                                               Packs.File("file1.bin", DESTINATION.FLASH_FILE_1, 1, 0, flash)));
+
+        Assert.DoesNotContain("Audinate", log);
+        Assert.Equal(flash, hub.FlashFiles[1].Data);
+        Assert.Equal("Device firmware is up to date ", window.Status);
+    }
+
+    [Fact]
     public void APlainHubHasNoDanteModuleToUpdate()
     {
         hub.Unplug();

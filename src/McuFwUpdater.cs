@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
@@ -169,8 +170,21 @@ namespace DalmeTo
 
         public void GetInactiveBankCrcIndHandler(byte[] payload, int len_payload)
         {
-            // Nothing in the reply payload is checked here; receiving the indication is enough to
-            // move on to the flip.
+            // The bank's CRC starts at payload offset 3, big-endian, as in the external flash CRC
+            // indication, and is compared with the same CRC of the image written. The banks are
+            // only flipped when the two match.
+            byte[] crcInBytes = new byte[4];
+            Array.Copy(payload, 3, crcInBytes, 0, crcInBytes.Length);
+            Array.Reverse(crcInBytes, 0, crcInBytes.Length);
+            byte[] image = firmwareUpdater.BinarySectionList.SelectMany(section => section.data).ToArray();
+            if (BitConverter.ToUInt32(crcInBytes, 0) != (Util.Crc32x(image, 0xFFFFFFFF, (uint)image.Length) ^ 0xFFFFFFFF))
+            {
+                SetText?.Invoke("MCU flash CRC check failed", Color.Red);
+                updateState = UPDATE_STATE.UPDATE_FAILED;
+                timeoutTimer.Stop();
+                UpdateFinished.Invoke(false, false);
+                return;
+            }
             ReportProgress?.Invoke((int)95, 2);
             SetText?.Invoke("Flipping flash banks", Color.Black);
             byte[] Frame = MinFrameBuilder.GetFlipBankFrame();

@@ -74,6 +74,26 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void AnMcuImageCorruptedOnTheWayIsNotFlipped()
+    {
+        int writes = 0;
+        hub.FrameReceived += (task, payload) =>
+        {
+            if (task == (byte)MinFrameBuilder.taskIDs.TASK_FLASH && payload[1] == (byte)MinFrameBuilder.FlashSubtaskIDs.TASK_FLASH_WRITE_INACTIVE_BANK && ++writes == 2)
+            {
+                payload[8] ^= 0xFF;
+            }
+        };
+
+        string log = window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Contains("MCU flash CRC check failed", log);
+        Assert.DoesNotContain("Resetting device", log);
+        Assert.Equal("Programming failed ", window.Status);
+        Assert.Empty(hub.ActiveBank);
+    }
+
+    [Fact]
     public void AFileForAnotherProductIsPassedOver()
     {
         string log = window.Update(Packs.Write(Packs.File("clip.hex", DESTINATION.MCU, 3, 0, McuHex, product: (uint)PRODUCT_TYPE.CLIP)));

@@ -540,14 +540,17 @@ namespace DalmeTo
                     }
                 case (short)FwuPrimitives.API_FWU_COMPLETE_IND:
                     {
-                        // The finished text is shown only when the checksum walk reached the end.
-                        // The result still shows as passed otherwise, because nothing in this
-                        // class ever sets result to anything but zero.
+                        // The update passed only when the checksum walk reached the end after the
+                        // last erase; a session that the module ends before that has failed.
                         if (crc_complete != 0)
                         {
                             result = 0;
                             SetText?.Invoke("RTX firmware update finished!", System.Drawing.Color.Black);
                             timeoutTimer.Stop();
+                        }
+                        else
+                        {
+                            result = 1;
                         }
                         
                         fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_END;
@@ -572,8 +575,9 @@ namespace DalmeTo
                         if (mode == 2)     // Device is erasing
                         {
                             // Erasing means the device will be rewritten, so the checksum walk
-                            // starts again from the first block.
+                            // starts again from the first block and has to reach the end again.
                             crc_addr = 0;
+                            crc_complete = 0;
                             progress = FwuUpdateProgressState.UPDATE_ERASING;
                             pct = Percentage(fwufile, startTotalAddr);
                             FwuProgressCallback(FwuUpdateProgressState.UPDATE_ERASING, pct);

@@ -167,7 +167,8 @@ namespace Stubs
                 }
             }
 
-            if (!end)
+            // A mismatch while verifying ends the session at once, as the module does on an error.
+            if (!end && !(phase == Phase.Verifying && mismatch))
             {
                 RequestCrcs(0);
             }

@@ -85,6 +85,23 @@ public sealed class RtxUpdateTests : IDisposable
     }
 
     [Fact]
+    public void AnImageThatFailsItsVerifyIsReportedFailed()
+    {
+        hub.FrameReceived += (task, payload) =>
+        {
+            if (task == (byte)MinFrameBuilder.taskIDs.TASK_RTX && payload[1] == (byte)MinFrameBuilder.RTXSubtaskIDs.TASK_RTX_SEND_FWU_PACKET && payload[3] == 0x08) // API_FWU_GET_BLOCK_RES
+            {
+                payload[18] ^= 0xFF;
+            }
+        };
+
+        string log = Update(MainImage(hub.Rtx.Main.ChipId, 0x18000, new KeyValuePair<uint, byte[]>(0x18000, first)));
+
+        Assert.DoesNotContain("RTX firmware update finished!", log);
+        Assert.Equal("Programming failed ", window.Status);
+    }
+
+    [Fact]
     public void AMainImageForAnotherChipDoesNotMatch()
     {
         string log = Update(MainImage(hub.Rtx.Main.ChipId + 1, 0x18000, new KeyValuePair<uint, byte[]>(0x18000, first)));

@@ -396,6 +396,7 @@ namespace DalmeTo
                     // event rebuilds it, so the timer cannot reopen the old link before the device
                     // has re-enumerated.
                     DeviceListComboboxClear();
+                    UsbReconnectTimeout = 0;
                     UsbTimeoutTimerStart(true);
 
                 }
@@ -639,9 +640,12 @@ namespace DalmeTo
                     }
                 }
 
-                // The HID read loop ends when the update flag drops, but is started again here for
-                // the reopened link.
-                backgroundWorker1.RunWorkerAsync();
+                // The read loop ends when the update flag drops or the closed HID link fails a read,
+                // and is started again here for the reopened link unless it still runs.
+                if (!backgroundWorker1.IsBusy)
+                {
+                    backgroundWorker1.RunWorkerAsync();
+                }
 
                 // The pause gives the read loop time to start listening before the next file's
                 // first frame is sent.
@@ -652,8 +656,8 @@ namespace DalmeTo
             }
             else
             {
-                // The counter is reset only by the Update button, so it counts ticks across one
-                // whole run.
+                // The counter is reset for each reconnection, so each one gets its own ten
+                // seconds.
                 UsbReconnectTimeout++;
                 if (UsbReconnectTimeout > 9)
                 {

@@ -55,6 +55,7 @@ namespace Stubs
         public Dictionary<uint, byte> InactiveBank { get; private set; } = new Dictionary<uint, byte>();
         public FlashFile[] FlashFiles { get; } = Enumerable.Range(0, 8).Select(i => new FlashFile()).ToArray();
         public RtxModuleStandIn Rtx { get; } = new RtxModuleStandIn();
+        public int ResetMilliseconds { get; set; } = 2000;
         public DanteModuleStandIn Dante { get; }
 
         /// <summary>
@@ -313,7 +314,7 @@ namespace Stubs
 
         /// <summary>
         /// After a bank flip the hub resets: it leaves the bus, boots from the other bank and
-        /// enumerates again about two seconds later, at the same path.
+        /// enumerates again ResetMilliseconds later, at the same path.
         /// </summary>
         private void Reset()
         {
@@ -325,7 +326,7 @@ namespace Stubs
                 ActiveBank = InactiveBank;
                 InactiveBank = bank;
             }
-            Thread.Sleep(2000);
+            Thread.Sleep(ResetMilliseconds);
             PlugIn();
         }
 

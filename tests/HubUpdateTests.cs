@@ -57,6 +57,17 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void EachReconnectionOfAPackGetsItsOwnTimeout()
+    {
+        hub.ResetMilliseconds = 6000;
+
+        string log = window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex), Packs.File("again.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Equal(2, log.Split('\n').Count(line => line.Trim() == "Resetting device"));
+        Assert.Equal("Device firmware is up to date ", window.Status);
+    }
+
+    [Fact]
     public void AHubUnpluggedDuringTheMcuFileFailsTheRun()
     {
         int writes = 0;

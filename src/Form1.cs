@@ -482,6 +482,12 @@ namespace DalmeTo
 
         private void setProgressImage(int progress, int color)
         {
+            // Updaters report from their own threads, so the image is changed on the UI thread.
+            if (this.status_label.InvokeRequired)
+            {
+                this.Invoke(new Action(() => setProgressImage(progress, color)));
+                return;
+            }
             // Progress 0 to 100 maps onto 17 images in steps of 6: 5 gives image 0, 50 gives image
             // 8, and 96 to 100 give image 16, the only step whose image depends on the colour.
             int imageIdx = progress / 6;

@@ -17,6 +17,8 @@ public sealed class ProgrammerWindow : IDisposable
 
     public ProgrammerWindow()
     {
+        // As under a debugger, a control touched from another thread than its own throws.
+        System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true;
         ManualResetEventSlim shown = new ManualResetEventSlim();
         Exception failure = null;
         Thread ui = new Thread(() =>

@@ -772,9 +772,14 @@ namespace DalmeTo
         }
 
 
-        // Restarts the timeout timer with the given interval
+        // Restarts the timeout timer with the given interval. Once the update has finished the
+        // timer stays stopped, whatever the module still sends.
         private void SetTimeout(double interval)
         {
+            if (!timeoutTimer.Enabled)
+            {
+                return;
+            }
             timeoutTimer.Stop();
             timeoutTimer.Interval = interval;
             timeoutTimer.Start();
@@ -783,7 +788,12 @@ namespace DalmeTo
         // Resets the timeout timer interval. Called at any activity from the RTX module.
         private void ResetTimeout()
         {
-            // Stopping and then starting restarts the full interval and keeps the current length.
+            // Stopping and then starting restarts the full interval and keeps the current length,
+            // but not once the update has finished.
+            if (!timeoutTimer.Enabled)
+            {
+                return;
+            }
             timeoutTimer.Stop();
             timeoutTimer.Start();
         }

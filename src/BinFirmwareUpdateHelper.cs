@@ -59,9 +59,13 @@ namespace DalmeTo
 
         public int GetProgress()
         {
-            // Integer division runs before the rounding, so the result is truncated: 999 of 1000
-            // bytes reports 99.
-            return (int)Math.Round((double)(CurrentFwDataIdx * 100 / FwSizeInBytes));
+            // Rounded to the nearest whole percent: 994 of 1000 bytes reports 99. Without data
+            // nothing is left to send, which reports 100.
+            if (FwSizeInBytes == 0)
+            {
+                return 100;
+            }
+            return (int)Math.Round((double)CurrentFwDataIdx * 100 / FwSizeInBytes);
         }
 
         public int CurrentFwDataIdx = 0;

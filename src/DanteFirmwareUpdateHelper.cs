@@ -72,9 +72,14 @@ namespace DalmeTo
 
         public int GetProgress()
         {
-            // Counts padding as nothing, since CurrentFwDataIdx only moves by real bytes. The
-            // integer division truncates before rounding.
-            return (int)Math.Round((double)(CurrentFwDataIdx * 100 / FwSizeInBytes));
+            // Counts padding as nothing, since CurrentFwDataIdx only moves by real bytes, and
+            // rounds to the nearest whole percent. Without data nothing is left to send, which
+            // reports 100.
+            if (FwSizeInBytes == 0)
+            {
+                return 100;
+            }
+            return (int)Math.Round((double)CurrentFwDataIdx * 100 / FwSizeInBytes);
         }
 
         public int CurrentFwDataIdx = 0;

@@ -77,9 +77,13 @@ namespace DalmeTo
 
         public UInt32 GetProgress()
         {
-            // Integer division happens before Math.Round, so the value is floored; for example,
-            // 255 of 1000 gives 25. A total of zero throws DivideByZeroException.
-            return (UInt32)Math.Round((double)(TotalBytesProgrammed * 100 / TotalBytesToProgram));
+            // Rounded to the nearest whole percent; for example, 255 of 1000 gives 26. With nothing
+            // to program, nothing is left, which gives 100.
+            if (TotalBytesToProgram == 0)
+            {
+                return 100;
+            }
+            return (UInt32)Math.Round((double)TotalBytesProgrammed * 100 / TotalBytesToProgram);
         }
 
         /// <summary>

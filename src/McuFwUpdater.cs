@@ -270,11 +270,11 @@ namespace DalmeTo
         }
 
         /// <summary>
-        /// Any step that misses its reply window ends the update as failed without reconnection;
-        /// updateState is not changed here.
+        /// Any step that misses its reply window ends the update as failed without reconnection.
         /// </summary>
         private void OnTimeoutTimerElapsed(Object sender, ElapsedEventArgs e)
         {
+            updateState = UPDATE_STATE.UPDATE_FAILED;
             timeoutTimer.Stop();
             UpdateFinished.Invoke(false, false);
         }

@@ -303,9 +303,9 @@ namespace DalmeTo
                         }
 
                         // This runs for every notify message, including ones sent while probing.
-                        // The file's stamp is compared only with slot 0, the main image, even when
-                        // the file is an aux image.
-                        if (fwufile.time_stamp == fwu_device.time_stamp[0])
+                        // The file's stamp is compared with the slot of its own image kind, 0 for
+                        // the main image and 1 for the aux image.
+                        if (fwufile.time_stamp == fwu_device.time_stamp[fwufile.image_type])
                         {
                             SetText?.Invoke("RTX firmware is up to date", System.Drawing.Color.Black);
                             byte[] u2 = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0x07);

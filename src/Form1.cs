@@ -624,8 +624,8 @@ namespace DalmeTo
                 {
                     try 
                     {
-                        com_port.DataReceived += new SerialDataReceivedEventHandler(port_OnReceiveData);
                         com_port.Open();
+                        com_port.DataReceived += new SerialDataReceivedEventHandler(port_OnReceiveData);
                         com_port.DiscardOutBuffer();
                         com_port.DiscardInBuffer();
                     }
@@ -931,12 +931,12 @@ namespace DalmeTo
                 try
                 {
                     // The write is started without waiting; only exceptions thrown while starting
-                    // it end the run.
+                    // it end the run, and close the port.
                     com_port.BaseStream.WriteAsync(frame, 0, frame.Length);
                 }
                 catch (Exception)
                 {
-                    FirmwareUpdateFinished(false);
+                    FileUpdateFinished(false, false);
                 }
             }
             else if (ActiveDevice.InterfaceType == CalberenDevice.COMM_IF_TYPE.HID)

@@ -45,6 +45,23 @@ public sealed class HubUpdateTests : IDisposable
     }
 
     [Fact]
+    public void AHubThatStopsAnsweringTheVersionQueriesFailsTheRun()
+    {
+        hub.FrameReceived += (task, payload) =>
+        {
+            if (task == (byte)MinFrameBuilder.taskIDs.TASK_RTX)
+            {
+                hub.Unplug();
+            }
+        };
+
+        string log = window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));
+
+        Assert.Contains("Device info collection failed", log);
+        Assert.Equal("Programming failed ", window.Status);
+    }
+
+    [Fact]
     public void AnMcuFileIsWrittenAndTheHubReconnects()
     {
         string log = window.Update(Packs.Write(Packs.File("hub.hex", DESTINATION.MCU, 3, 0, McuHex)));

@@ -110,7 +110,7 @@ namespace DalmeTo
             calberenDevice.danteDeviceInfo.generalInfo.acquired = (payload[46] == 1) ? true : false;
 
             Array.Copy(payload, 47, calberenDevice.danteDeviceInfo.manufacturerInfo.modelId, 0, 8);
-            Array.Copy(payload, 55, calberenDevice.danteDeviceInfo.manufacturerInfo.manufacturerlId, 0, 8);
+            Array.Copy(payload, 55, calberenDevice.danteDeviceInfo.manufacturerInfo.manufacturerId, 0, 8);
             calberenDevice.danteDeviceInfo.manufacturerInfo.softwareVersion = BitConverter.ToUInt32(payload.Skip(63).Take(4).Reverse().ToArray(), 0);
             calberenDevice.danteDeviceInfo.manufacturerInfo.softwareBuild = BitConverter.ToUInt32(payload.Skip(67).Take(4).Reverse().ToArray(), 0);
             calberenDevice.danteDeviceInfo.manufacturerInfo.firmwareVersion = BitConverter.ToUInt32(payload.Skip(71).Take(4).Reverse().ToArray(), 0);

@@ -35,7 +35,7 @@ namespace DalmeTo
         public class ManufacturerInfo
         {
             public byte[] modelId;
-            public byte[] manufacturerlId;
+            public byte[] manufacturerId;
             public UInt32 softwareVersion;
             public UInt32 softwareBuild;
             public UInt32 firmwareVersion;
@@ -47,7 +47,7 @@ namespace DalmeTo
             /// <summary>
             /// Both id arrays are fixed at 8 bytes to match the reply layout.
             /// </summary>
-            public ManufacturerInfo() { modelId = new byte[8]; manufacturerlId = new byte[8]; softwareVersion = 0; softwareBuild = 0; firmwareVersion = 0; firmwareBuild = 0; capabilityFlags = 0; modelVersion = 0; acquired = false; }
+            public ManufacturerInfo() { modelId = new byte[8]; manufacturerId = new byte[8]; softwareVersion = 0; softwareBuild = 0; firmwareVersion = 0; firmwareBuild = 0; capabilityFlags = 0; modelVersion = 0; acquired = false; }
         }
 
         public bool present;

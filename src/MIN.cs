@@ -42,8 +42,8 @@ namespace DalmeTo
         /// earlier subscriber, while += chains them. A null slot means replies of that kind are
         /// dropped.
         /// </summary>
-        public MinResponseHandler TaskMiscCheckDanePresentCfmHandler;
-        public MinResponseHandler TaskMiscCheckDanePresentIndHandler;
+        public MinResponseHandler TaskMiscCheckDantePresentCfmHandler;
+        public MinResponseHandler TaskMiscCheckDantePresentIndHandler;
         public MinResponseHandler TaskMiscGetAudinateFwVersionCfmHandler;
         public MinResponseHandler TaskMiscGetAudinateFwVersionIndHandler;
         public MinResponseHandler TaskMiscGetDanteFwVersionCfmHandler;
@@ -82,8 +82,8 @@ namespace DalmeTo
         public MinResponseHandler TaskNorReadHwDescriptorIndHandler;
         public MinResponseHandler TaskNorReadNvsCfmHandler;
         public MinResponseHandler TaskNorReadNvsIndHandler;
-        public MinResponseHandler TaskNorSetParmPageDefaultCfmHandler;
-        public MinResponseHandler TaskNorSetParmPageDefaultIndHandler;
+        public MinResponseHandler TaskNorSetParamPageDefaultCfmHandler;
+        public MinResponseHandler TaskNorSetParamPageDefaultIndHandler;
         public MinResponseHandler TaskNorVerifyFileCfmHandler;
         public MinResponseHandler TaskNorVerifyFileIndHandler;
         public MinResponseHandler TaskNorWriteChecksumCfmHandler;
@@ -293,8 +293,8 @@ namespace DalmeTo
         /// </summary>
         public void ClearAllHandlers()
         {
-            TaskMiscCheckDanePresentCfmHandler = null;
-            TaskMiscCheckDanePresentIndHandler = null;
+            TaskMiscCheckDantePresentCfmHandler = null;
+            TaskMiscCheckDantePresentIndHandler = null;
             TaskMiscGetAudinateFwVersionCfmHandler = null;
             TaskMiscGetAudinateFwVersionIndHandler = null;
             TaskMiscGetDanteFwVersionCfmHandler = null;
@@ -333,8 +333,8 @@ namespace DalmeTo
             TaskNorReadHwDescriptorIndHandler = null;
             TaskNorReadNvsCfmHandler = null;
             TaskNorReadNvsIndHandler = null;
-            TaskNorSetParmPageDefaultCfmHandler = null;
-            TaskNorSetParmPageDefaultIndHandler = null;
+            TaskNorSetParamPageDefaultCfmHandler = null;
+            TaskNorSetParamPageDefaultIndHandler = null;
             TaskNorVerifyFileCfmHandler = null;
             TaskNorVerifyFileIndHandler = null;
             TaskNorWriteChecksumCfmHandler = null;
@@ -444,10 +444,10 @@ namespace DalmeTo
                                     // reply type and subtask bytes at indices 0 and 1. The length
                                     // passed is destination.Length, which always equals
                                     // len_payload.
-                                    TaskMiscCheckDanePresentCfmHandler?.Invoke(destination, destination.Length);
+                                    TaskMiscCheckDantePresentCfmHandler?.Invoke(destination, destination.Length);
                                     break;
                                 case MinFrameBuilder.SubtaskIDMasks.IND_TYPE_MASK:
-                                    TaskMiscCheckDanePresentIndHandler?.Invoke(destination, destination.Length);
+                                    TaskMiscCheckDantePresentIndHandler?.Invoke(destination, destination.Length);
                                     break;
                                 default:
                                     break;
@@ -635,9 +635,6 @@ namespace DalmeTo
                             break;
                     }
                     break;
-                // Under TASK_NOR, the TASK_NOR_SET_PARAM_PAGE_DEFAULT case invokes the
-                // TaskNorSetParmPageDefault handlers. Keep that naming in mind when searching for
-                // them.
                 case MinFrameBuilder.taskIDs.TASK_NOR:
                     switch ((MinFrameBuilder.NORSubtaskIDs)subtaskID)
                     {
@@ -723,10 +720,10 @@ namespace DalmeTo
                             switch ((MinFrameBuilder.SubtaskIDMasks)response)
                             {
                                 case MinFrameBuilder.SubtaskIDMasks.CFM_TYPE_MASK:
-                                    TaskNorSetParmPageDefaultCfmHandler?.Invoke(destination, destination.Length);
+                                    TaskNorSetParamPageDefaultCfmHandler?.Invoke(destination, destination.Length);
                                     break;
                                 case MinFrameBuilder.SubtaskIDMasks.IND_TYPE_MASK:
-                                    TaskNorSetParmPageDefaultIndHandler?.Invoke(destination, destination.Length);
+                                    TaskNorSetParamPageDefaultIndHandler?.Invoke(destination, destination.Length);
                                     break;
                                 default:
                                     break;

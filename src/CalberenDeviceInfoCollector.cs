@@ -46,8 +46,7 @@ namespace DalmeTo
         public void CollectInfo()
         {
             byte[] MinPayload = MinFrameBuilder.GetMcuFwVersionFrame();
-            byte payload_len = (byte)(MinPayload.Length);
-            MIN.min_send_frame(ref min.Ctx, 5, MinPayload, payload_len);
+            MIN.min_send_frame(ref min.Ctx, 5, MinPayload, (byte)MinPayload.Length);
             SetText?.Invoke("Getting MCU firmware version", Color.Black);
             // The timeout covers the whole chain, because each handler restarts it with the same
             // interval.

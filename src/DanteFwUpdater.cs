@@ -51,7 +51,7 @@ namespace DalmeTo
 
             timeoutTimer.Elapsed += OnTimeoutTimerElapsed;
             // Enabling the timer here starts it before StartUpdate runs, and it keeps the default
-            // interval until line 50 sets it. StartUpdate then restarts it with SetTimeout.
+            // interval until the next line sets it. StartUpdate then restarts it with SetTimeout.
             timeoutTimer.Enabled = true;
             timeoutTimer.Interval = 10000.0;
 
@@ -124,7 +124,7 @@ namespace DalmeTo
                 {
                     // After three failed retries the version check is skipped and a full flash is
                     // forced.
-                    frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame((uint)DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
+                    frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
                     MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
                 }
             }
@@ -137,8 +137,8 @@ namespace DalmeTo
             // The fields are big-endian, so they are reversed before BitConverter reads them on a
             // little-endian host. Bytes 2 and 3 are single-byte parts, bytes 4 to 5 are 16-bit,
             // and bytes 6 to 9 are 32-bit.
-            audinate_module_fw_version = new Version(payload[2], payload[3], BitConverter.ToUInt16(payload.Skip(4).Take(2).Reverse().Take(2).ToArray(), 0),
-                                                                              BitConverter.ToUInt32(payload.Skip(6).Take(4).Reverse().Take(4).ToArray(), 0), true);
+            audinate_module_fw_version = new Version(payload[2], payload[3], BitConverter.ToUInt16(payload.Skip(4).Take(2).Reverse().ToArray(), 0),
+                                                                              BitConverter.ToUInt32(payload.Skip(6).Take(4).Reverse().ToArray(), 0), true);
 
             if(DU.FileFwVersion.IsEqualTo(audinate_module_fw_version))
             {
@@ -154,7 +154,7 @@ namespace DalmeTo
 
                 // Any version mismatch starts a flash, including when the device holds a newer
                 // version.
-                frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame((uint)DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
+                frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
                 MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
 
                 SetText?.Invoke("Audinate firmware update started", Color.Black);
@@ -198,7 +198,7 @@ namespace DalmeTo
                 {
                     // After three failed retries the config image is flashed without comparing
                     // versions.
-                    frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame((uint)DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
+                    frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
                     MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
 
                     SetText?.Invoke("DANTE config firmware update started", Color.Black);
@@ -212,8 +212,8 @@ namespace DalmeTo
         {
             ResetTimeout();
 
-            dante_config_fw_version = new Version(payload[2], payload[3], BitConverter.ToUInt16(payload.Skip(4).Take(2).Reverse().Take(2).ToArray(), 0),
-                                                                          BitConverter.ToUInt32(payload.Skip(6).Take(4).Reverse().Take(4).ToArray(), 0), true);
+            dante_config_fw_version = new Version(payload[2], payload[3], BitConverter.ToUInt16(payload.Skip(4).Take(2).Reverse().ToArray(), 0),
+                                                                          BitConverter.ToUInt32(payload.Skip(6).Take(4).Reverse().ToArray(), 0), true);
 
             if (DU.FileFwVersion.IsEqualTo(dante_config_fw_version))
             {
@@ -229,7 +229,7 @@ namespace DalmeTo
 
                 // This path, unlike the Audinate one, does not report progress or status text when
                 // the upgrade starts.
-                frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame((uint)DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
+                frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
                 MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
             }
         }
@@ -298,7 +298,7 @@ namespace DalmeTo
 
                     // Transfer progress of 0 to 100 maps onto 15 to 95 of the bar. For example, 50
                     // becomes 50 × 0.8 + 15 = 55.
-                    ReportProgress?.Invoke((int)((double)updateProgress * 0.8 + 15.0), 2);
+                    ReportProgress?.Invoke((int)(updateProgress * 0.8 + 15.0), 2);
                 }
             }
             else if (event_type == 3)
@@ -362,25 +362,25 @@ namespace DalmeTo
             // field is big-endian. The general info ends with the acquired flag at byte 46, and
             // the manufacturer info runs from byte 47 to the flag at byte 87.
             Array.Copy(payload, 2, calberenDevice.danteDeviceInfo.generalInfo.modelId, 0, 8);
-            calberenDevice.danteDeviceInfo.generalInfo.softwareVersion      = BitConverter.ToUInt32(payload.Skip(10).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.softwareBuild        = BitConverter.ToUInt32(payload.Skip(14).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.firmwareVersion      = BitConverter.ToUInt32(payload.Skip(18).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.firmwareBuild        = BitConverter.ToUInt32(payload.Skip(22).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.bootloaderVersion    = BitConverter.ToUInt32(payload.Skip(26).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.bootloaderBuild      = BitConverter.ToUInt32(payload.Skip(30).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.apiVersion           = BitConverter.ToUInt32(payload.Skip(34).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.capabilityFlags      = BitConverter.ToUInt32(payload.Skip(38).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.generalInfo.statusFlags          = BitConverter.ToUInt32(payload.Skip(42).Take(4).Reverse().Take(4).ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.softwareVersion      = BitConverter.ToUInt32(payload.Skip(10).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.softwareBuild        = BitConverter.ToUInt32(payload.Skip(14).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.firmwareVersion      = BitConverter.ToUInt32(payload.Skip(18).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.firmwareBuild        = BitConverter.ToUInt32(payload.Skip(22).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.bootloaderVersion    = BitConverter.ToUInt32(payload.Skip(26).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.bootloaderBuild      = BitConverter.ToUInt32(payload.Skip(30).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.apiVersion           = BitConverter.ToUInt32(payload.Skip(34).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.capabilityFlags      = BitConverter.ToUInt32(payload.Skip(38).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.generalInfo.statusFlags          = BitConverter.ToUInt32(payload.Skip(42).Take(4).Reverse().ToArray(), 0);
             calberenDevice.danteDeviceInfo.generalInfo.acquired             = (payload[46] == 1) ? true : false;
 
             Array.Copy(payload, 47, calberenDevice.danteDeviceInfo.manufacturerInfo.modelId, 0, 8);
             Array.Copy(payload, 55, calberenDevice.danteDeviceInfo.manufacturerInfo.manufacturerId, 0, 8);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.softwareVersion = BitConverter.ToUInt32(payload.Skip(63).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.softwareBuild = BitConverter.ToUInt32(payload.Skip(67).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.firmwareVersion = BitConverter.ToUInt32(payload.Skip(71).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.firmwareBuild = BitConverter.ToUInt32(payload.Skip(75).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.capabilityFlags = BitConverter.ToUInt32(payload.Skip(79).Take(4).Reverse().Take(4).ToArray(), 0);
-            calberenDevice.danteDeviceInfo.manufacturerInfo.modelVersion = BitConverter.ToUInt32(payload.Skip(83).Take(4).Reverse().Take(4).ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.softwareVersion = BitConverter.ToUInt32(payload.Skip(63).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.softwareBuild = BitConverter.ToUInt32(payload.Skip(67).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.firmwareVersion = BitConverter.ToUInt32(payload.Skip(71).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.firmwareBuild = BitConverter.ToUInt32(payload.Skip(75).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.capabilityFlags = BitConverter.ToUInt32(payload.Skip(79).Take(4).Reverse().ToArray(), 0);
+            calberenDevice.danteDeviceInfo.manufacturerInfo.modelVersion = BitConverter.ToUInt32(payload.Skip(83).Take(4).Reverse().ToArray(), 0);
             calberenDevice.danteDeviceInfo.manufacturerInfo.acquired = (payload[87] == 1) ? true : false;
 
             /* Keep track */

@@ -223,8 +223,7 @@ namespace DalmeTo
             }
             else
             {
-                var exception = new ArgumentException(String.Format("File {0} does not exist!", filepath));
-                throw exception;
+                throw new ArgumentException(String.Format("File {0} does not exist!", filepath));
             }
 
             return fwufile;

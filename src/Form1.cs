@@ -175,9 +175,7 @@ namespace DalmeTo
             this.DeviceListComboBox.Items.Clear();
             CalberenDevices = new List<CalberenDevice>();
 
-            List<Win32DeviceMgmt.DeviceInfo> deviceInfoList = new List<Win32DeviceMgmt.DeviceInfo>();
-
-            deviceInfoList = Win32DeviceMgmt.GetAllCOMPorts();
+            List<Win32DeviceMgmt.DeviceInfo> deviceInfoList = Win32DeviceMgmt.GetAllCOMPorts();
 
             for (int i = 0; i < deviceInfoList.Count; i++)
             {
@@ -1022,7 +1020,7 @@ namespace DalmeTo
                 if (e.TaskId == (byte)MinFrameBuilder.taskIDs.TASK_UI) { SubTaskIdName = Enum.GetName(typeof(MinFrameBuilder.UISubtaskIDs), e.SubTaskId); }
                 string SubTaskIndexMask = Enum.GetName(typeof(MinFrameBuilder.SubtaskIDMasks), e.SubTaskIdMask);
                 // The first two payload bytes are left out of the hex dump.
-                logWriter.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss ") + "RX: " + SubTaskIdName + " " + SubTaskIndexMask + " " + BitConverter.ToString(e.Payload.ToArray(),2, e.Payload.Length - 2));
+                logWriter.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss ") + "RX: " + SubTaskIdName + " " + SubTaskIndexMask + " " + BitConverter.ToString(e.Payload, 2, e.Payload.Length - 2));
             }
         }
 

@@ -113,7 +113,7 @@ namespace DalmeTo
 
                 // Progress scale: 10 after the version request, 15 once erase is confirmed, 15 to
                 // 95 during writing, 95 at CRC, 100 after the flip.
-                ReportProgress?.Invoke((int)15, 2);
+                ReportProgress?.Invoke(15, 2);
                 SetTimeout(3000);
             }
         }
@@ -185,7 +185,7 @@ namespace DalmeTo
                 UpdateFinished.Invoke(false, false);
                 return;
             }
-            ReportProgress?.Invoke((int)95, 2);
+            ReportProgress?.Invoke(95, 2);
             SetText?.Invoke("Flipping flash banks", Color.Black);
             byte[] Frame = MinFrameBuilder.GetFlipBankFrame();
             MIN.min_send_frame(ref min.Ctx, (byte)TASK_IDS.TASK_FLASH, Frame, (byte)Frame.Length);
@@ -196,7 +196,7 @@ namespace DalmeTo
         {
             if (payload[2] == 0)
             {
-                ReportProgress?.Invoke((int)100, 2);
+                ReportProgress?.Invoke(100, 2);
                 SetText?.Invoke("Resetting device", Color.Black);
                 // Success is declared here, before the device resets; the true passed to
                 // reconnectionRequired tells the caller to reconnect.
@@ -224,7 +224,7 @@ namespace DalmeTo
                 byte[] Frame = MinFrameBuilder.GetMcuFwVersionFrame();
                 MIN.min_send_frame(ref min.Ctx, (byte)TASK_IDS.TASK_MISC, Frame, (byte)Frame.Length);
                 SetText?.Invoke("Getting MCU firmware version", Color.Black);
-                ReportProgress?.Invoke((int)10, 2);
+                ReportProgress?.Invoke(10, 2);
                 getMcuVersionTimeoutTimer.Start();
                 SetTimeout(10000);
                 updateState = UPDATE_STATE.UPDATING;

@@ -270,8 +270,6 @@ namespace DalmeTo
                         Array.Copy(payload, 16, linkDate_, 0, linkDate_.Count());
                         startAddr_ = BitConverter.ToUInt32(payload, 21);
                         rangeSize_ = BitConverter.ToUInt32(payload, 25);
-                        BitConverter.ToUInt16(payload, 29);
-                        _ = payload[31];
                         Array.Copy(payload, 32, data_, 0, 15);
 
                         if (mode == 1 && DeviceNr == 0)

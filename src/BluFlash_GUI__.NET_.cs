@@ -54,9 +54,9 @@ namespace DalmeTo
             timeoutTimer.Enabled = true;
             timeoutTimer.Interval = 15000;
             File = file;
-            // The header Destination is offset by 4 to get the device file index. A Destination
-            // below 4 wraps round in the byte cast; for example, 3 becomes 255.
-            fileIndex = (byte)(file.Header.Destination - 4);
+            // The header Destination is offset by FLASH_FILE_0 (4) to get the device file index. A
+            // Destination below 4 wraps round in the byte cast; for example, 3 becomes 255.
+            fileIndex = (byte)(file.Header.Destination - (uint)DESTINATION.FLASH_FILE_0);
             binFirmwareUpdateHelper = new BinFirmwareUpdateHelper(file.Data);
             min = Min;
             // Clearing first means confirmations only reach this updater's handlers, not those
@@ -80,12 +80,12 @@ namespace DalmeTo
             ResetTimeout();
             // A nonzero status means the device could not compute the file CRC, so the erase goes
             // ahead without any comparison.
-            if (payload[2] != 0x00)
+            if (payload[2] != (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS)
             {
 
                 SetText?.Invoke("Erasing external flash file " + fileIndex.ToString(), Color.Black);
                 var buff = MinFrameBuilder.GetEraseFileFrame(fileIndex);
-                MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 // An erase can take much longer than a single write, so the timeout is widened to
                 // 20 s until the erase confirmation arrives.
                 SetTimeout(20000); //20 secs
@@ -116,7 +116,7 @@ namespace DalmeTo
             {
                 SetText?.Invoke("Erasing external flash file " + fileIndex.ToString(), Color.Black);
                 var buff = MinFrameBuilder.GetEraseFileFrame(fileIndex);
-                MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 SetTimeout(20000); //20 secs
                 ReportProgress?.Invoke(10, 2);
             }
@@ -138,14 +138,14 @@ namespace DalmeTo
         {
             ResetTimeout();
             var responseStatus = payload[2];
-            if (responseStatus == 0x0) //Erase passed
+            if (responseStatus == (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS) //Erase passed
             {
                 SetText?.Invoke("External flash file erase finished! Status: " + ((MinFrameBuilder.NorCfm_Status)responseStatus).ToString(), Color.Black);
                 // The chunk is fixed at 128 bytes, and the frame length is cast to byte when sent,
                 // so frame header plus chunk must stay within 255 bytes.
                 BinFirmwareUpdateHelper.ProgramDataStruct dataToProgram = binFirmwareUpdateHelper.GetNext(128);
                 var buff = MinFrameBuilder.GetWriteFileFrame(fileIndex, dataToProgram.FlashAddrToProgram, dataToProgram.DataToProgram);
-                MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 // Each chunk write gets 1 s. ResetTimeout in the following handlers keeps that
                 // interval until SetTimeout changes it.
                 SetTimeout(1000); //1 sec
@@ -166,7 +166,7 @@ namespace DalmeTo
         {
             ResetTimeout();
             var responseStatus = payload[2];
-            if (responseStatus == 0x0) //Write passed
+            if (responseStatus == (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS) //Write passed
             {
                 BinFirmwareUpdateHelper.ProgramDataStruct dataToProgram = binFirmwareUpdateHelper.GetNext(128);
                 if (dataToProgram.DataToProgram != null)
@@ -182,7 +182,7 @@ namespace DalmeTo
                         SetText?.Invoke("Writing " + updateProgress.ToString() + "%", Color.Black);
                     }
                     var buff = MinFrameBuilder.GetWriteFileFrame(fileIndex, dataToProgram.FlashAddrToProgram, dataToProgram.DataToProgram);
-                    MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 }
                 else
                 {
@@ -190,7 +190,7 @@ namespace DalmeTo
                     // This is the same inverted CRC that NorCalculateCrcIndHandler compares
                     // against on the next run.
                     var buff = MinFrameBuilder.GetWriteFileChecksumFrame(fileIndex, (Util.Crc32x(File.Data.ToArray(), 0xFFFFFFFF, (uint)File.Data.Count)) ^ 0xFFFFFFFF);
-                    MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 }
             }
             else
@@ -205,7 +205,7 @@ namespace DalmeTo
         {
             ResetTimeout();
             var responseStatus = payload[2];
-            if (responseStatus == 0x0)
+            if (responseStatus == (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS)
             {
                 SetText?.Invoke("External flash file update finished", Color.Black);
                 timeoutTimer.Stop();
@@ -227,13 +227,13 @@ namespace DalmeTo
         {
             ResetTimeout();
             var responseStatus = payload[2];
-            if (responseStatus == 0x0)
+            if (responseStatus == (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS)
             {
                 SetText?.Invoke("Writing true file size", Color.Black);
                 // The size sent is the unpadded data length from the pack; for example, 1000 bytes
                 // sent as 128-byte chunks is still stored as 1000.
                 var buff = MinFrameBuilder.GetWriteTrueFileSizeFrame(fileIndex, (uint)File.Data.Count);
-                MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
             }
             else
             {
@@ -247,11 +247,11 @@ namespace DalmeTo
         {
             ResetTimeout();
             var responseStatus = payload[2];
-            if (responseStatus == 0x0)
+            if (responseStatus == (byte)MinFrameBuilder.NorCfm_Status.TASK_NOR_CFM_SUCCESS)
             {
                 SetText?.Invoke("Verifying file", Color.Black);
                 var buff = MinFrameBuilder.GetVerifyFileFrame(fileIndex);
-                MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
                 // Verification reads back the whole file, so the timeout is widened to 3 s from
                 // the 1 s used for writes.
                 SetTimeout(3000); //3 sec
@@ -272,7 +272,7 @@ namespace DalmeTo
         {
             SetText?.Invoke("Checking CRC for external flash file " + fileIndex.ToString(), Color.Black);
             var buff = MinFrameBuilder.GetCalculateFileCrcFrame(fileIndex);
-            MIN.min_send_frame(ref min.Ctx, 3, buff, (byte)buff.Length);
+            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_NOR, buff, (byte)buff.Length);
             SetTimeout(10000); //10 secs
             ReportProgress?.Invoke(5, 2);
         }

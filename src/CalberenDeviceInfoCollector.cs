@@ -46,7 +46,7 @@ namespace DalmeTo
         public void CollectInfo()
         {
             byte[] MinPayload = MinFrameBuilder.GetMcuFwVersionFrame();
-            MIN.min_send_frame(ref min.Ctx, 5, MinPayload, (byte)MinPayload.Length);
+            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, MinPayload, (byte)MinPayload.Length);
             SetText?.Invoke("Getting MCU firmware version", Color.Black);
             // The timeout covers the whole chain, because each handler restarts it with the same
             // interval.
@@ -64,7 +64,7 @@ namespace DalmeTo
             byte[] MinPayload = MinFrameBuilder.GetRtxFwVersionFrame();
             // The next request is sent from inside the reply handler, which keeps the queries
             // strictly one after another.
-            MIN.min_send_frame(ref min.Ctx, 1, MinPayload, (byte)MinPayload.Length);
+            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, MinPayload, (byte)MinPayload.Length);
             SetText?.Invoke("Getting RTX firmware version", Color.Black);
         }
 
@@ -79,7 +79,7 @@ namespace DalmeTo
             if (calberenDevice.ProductType == PRODUCT_TYPE.HUB)
             {
                 byte[] MinPayload = MinFrameBuilder.GetDanteInfoFrame();
-                MIN.min_send_frame(ref min.Ctx, 5, MinPayload, (byte)MinPayload.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, MinPayload, (byte)MinPayload.Length);
             }
             else
             {
@@ -141,7 +141,7 @@ namespace DalmeTo
                     // This sleep blocks the thread that delivered the reply.
                     Thread.Sleep(3000);
                     byte[] MinPayload = MinFrameBuilder.GetDanteInfoFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, MinPayload, (byte)MinPayload.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, MinPayload, (byte)MinPayload.Length);
                 }
                 else
                 {
@@ -156,7 +156,7 @@ namespace DalmeTo
             ResetTimeout();
             // A status of 5 in the confirm is taken to mean there is no Dante module; this still
             // counts as success with present set to false.
-            if (payload[2] == 5)
+            if (payload[2] == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_PRESENT)
             {
                 calberenDevice.danteDeviceInfo.present = false;
                 timeoutTimer.Stop();

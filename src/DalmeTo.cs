@@ -170,21 +170,21 @@ namespace DalmeTo
         {
             // BitConverter returns host byte order (little-endian on Windows), so index 1 is the
             // high byte; the subtask goes out big-endian as 0x4F, 0x10.
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F10);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_SET_FEATURES_REQ);
             byte[] msg = new byte[] { 0x10, 0x14, subtask_id[1], subtask_id[0], features };
             return msg;
         }
 
         public static byte[] GetRtxFwuEnableReqFrame(byte enable, byte features)
         {
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F00);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_ENABLE_REQ);
             byte[] msg = new byte[] { 0x10, 0x14, subtask_id[1], subtask_id[0], enable, features };
             return msg;
         }
 
         public static byte[] GetRtxFwuUpdateReqFrame(UInt16 DeviceNr, byte FwuMode)
         {
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F03);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_UPDATE_REQ);
             byte[] devnr = BitConverter.GetBytes(DeviceNr);
             byte[] msg = new byte[] { 0x10, 0x14, subtask_id[1], subtask_id[0], devnr[1], devnr[0], FwuMode };
             return msg;
@@ -197,7 +197,7 @@ namespace DalmeTo
         /// </summary>
         public static byte[] GetRtxFwuUpdateResFrame(UInt16 DeviceNr, byte[] LinkDate, uint PrvContext, uint RangesCount, ApiFwuRangeType[] Ranges)
         {
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F06);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_UPDATE_RES);
             byte[] devnr = BitConverter.GetBytes(DeviceNr);
             byte[] prvContext = BitConverter.GetBytes(PrvContext);
             byte[] rangesCount = BitConverter.GetBytes(RangesCount);
@@ -224,7 +224,7 @@ namespace DalmeTo
         /// </summary>
         public static byte[] GetRtxFwuCrc32ResFrame(UInt16 DeviceNr, uint PrvContext, uint Address, byte CrcSizesCount, ApiFwuCrc32Type[] Crcs)
         {
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F15);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_CRC32_RES);
             byte[] devnr = BitConverter.GetBytes(DeviceNr);
             byte[] prvContext = BitConverter.GetBytes(PrvContext);
             byte[] address = BitConverter.GetBytes(Address);
@@ -249,7 +249,7 @@ namespace DalmeTo
         /// </summary>
         public static byte[] GetRtxFwuGetBlockResFrame(UInt16 DeviceNr, uint PrvContext, uint Address, uint DataLength, byte[] data)
         {
-            byte[] subtask_id = BitConverter.GetBytes((Int16)0x4F08);
+            byte[] subtask_id = BitConverter.GetBytes((Int16)RtxFwUpdater.FwuPrimitives.API_FWU_GET_BLOCK_RES);
             byte[] devnr = BitConverter.GetBytes(DeviceNr);
             byte[] prvContext = BitConverter.GetBytes(PrvContext);
             byte[] address = BitConverter.GetBytes(Address);

@@ -85,11 +85,11 @@ namespace DalmeTo
         {
             ResetTimeout();
 
-            // Byte 2 is the result code. Code 5 means the module is absent and code 4 means the
-            // request failed. No other code does anything here.
+            // Byte 2 is the result code. Code 5 means the module is absent and code 4 (not ready)
+            // means the request failed. No other code does anything here.
             byte result = payload[2];
 
-            if (result == 5)
+            if (result == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_PRESENT)
             {
                 /* NACK */
                 SetText?.Invoke("DANTE module not present", Color.Black);
@@ -100,7 +100,7 @@ namespace DalmeTo
                 UpdateFinished(true, false);
             }
 
-            if (result == 4)
+            if (result == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_READY)
             {
                 byte[] frame;
 
@@ -114,7 +114,7 @@ namespace DalmeTo
                     System.Threading.Thread.Sleep(3000);
                     
                     frame = MinFrameBuilder.GetAudinateFwVersionFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                     
                     get_audinate_fw_version_retry_count++;
                     
@@ -125,7 +125,7 @@ namespace DalmeTo
                     // After three failed retries the version check is skipped and a full flash is
                     // forced.
                     frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                 }
             }
         }
@@ -155,7 +155,7 @@ namespace DalmeTo
                 // Any version mismatch starts a flash, including when the device holds a newer
                 // version.
                 frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL);
-                MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                 SetText?.Invoke("Audinate firmware update started", Color.Black);
 
@@ -169,14 +169,14 @@ namespace DalmeTo
 
             byte result = payload[2];
 
-            if (result == 5)
+            if (result == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_PRESENT)
             {
                 /* NACK */
                 timeoutTimer.Stop();
                 UpdateFinished(true, false);
             }
 
-            if (result == 4)
+            if (result == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_READY)
             {
                 byte[] frame;
 
@@ -188,7 +188,7 @@ namespace DalmeTo
                     System.Threading.Thread.Sleep(3000);
 
                     frame = MinFrameBuilder.GetDanteFwVersionFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                     get_dante_config_fw_version_retry_count++;
 
@@ -199,7 +199,7 @@ namespace DalmeTo
                     // After three failed retries the config image is flashed without comparing
                     // versions.
                     frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                     SetText?.Invoke("DANTE config firmware update started", Color.Black);
 
@@ -230,7 +230,7 @@ namespace DalmeTo
                 // This path, unlike the Audinate one, does not report progress or status text when
                 // the upgrade starts.
                 frame = MinFrameBuilder.GetStartDanteFwUpgradeFrame(DU.FwSizeInBytes, DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG);
-                MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
             }
         }
 
@@ -245,13 +245,13 @@ namespace DalmeTo
         {
             ResetTimeout();
 
-            byte fw_type = payload[2];                      // SYS_DANTE_FW_UPGRADE_FW_TYPE_T
-            byte event_type = payload[3];                   // SYS_DANTE_FW_UPGRADE_EVENT_TYPE_T
+            var fw_type = (DanteFirmwareUpdateHelper.DanteFwFileType)payload[2];         // SYS_DANTE_FW_UPGRADE_FW_TYPE_T
+            var event_type = (DanteFirmwareUpdateHelper.DanteFwUpdateStatus)payload[3];  // SYS_DANTE_FW_UPGRADE_EVENT_TYPE_T
 
             // Event 0 means started and event 1 means the previous packet was accepted. Both ask
             // for the next packet, so each packet is sent only after the device acknowledges the
             // one before it.
-            if ((event_type == 0) || (event_type == 1))
+            if ((event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_STARTED) || (event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_IN_PROGRESS))
             {
                 byte[] data = DU.GetNext();
 
@@ -260,7 +260,7 @@ namespace DalmeTo
                     byte[] frame;
 
                     frame = MinFrameBuilder.GetSendDanteFwPacketFrame(data, 0);
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                 }
                 else
                 {
@@ -269,12 +269,12 @@ namespace DalmeTo
                     // When the helper has no data left, a packet flagged 1 is sent with null data
                     // to signal the end of the stream.
                     frame = MinFrameBuilder.GetSendDanteFwPacketFrame(data, 1);
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                 }
 
-                if (event_type == 0)
+                if (event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_STARTED)
                 {
-                    if (fw_type == 0)
+                    if (fw_type == DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL)
                     {
                         SetText?.Invoke("Audinate firmware update in progress...", Color.Black);
                     }
@@ -285,9 +285,9 @@ namespace DalmeTo
 
                     ReportProgress?.Invoke(15, 2);
                 }
-                else if (event_type == 1)
+                else if (event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_IN_PROGRESS)
                 {
-                    if (fw_type == 0)
+                    if (fw_type == DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_FULL)
                     {
                         updateProgress = DU.GetProgress();
                     }
@@ -301,10 +301,10 @@ namespace DalmeTo
                     ReportProgress?.Invoke((int)(updateProgress * 0.8 + 15.0), 2);
                 }
             }
-            else if (event_type == 3)
+            else if (event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_COMPLETED)
             {
                 /* Updated successfully */
-                if (fw_type == 1)
+                if (fw_type == DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG)
                 {
                     SetText?.Invoke("DANTE config firmware update finished!", Color.Black);
                 }
@@ -318,16 +318,16 @@ namespace DalmeTo
                 // The module is reset after both success and failure. The 1 s sleep gives the
                 // reset frame time to go out before the caller is notified.
                 byte[] frame = MinFrameBuilder.GetResetDanteFrame();
-                MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                 System.Threading.Thread.Sleep(1000);
 
                 UpdateFinished(true, false);
             }
-            else if (event_type == 2)
+            else if (event_type == DanteFirmwareUpdateHelper.DanteFwUpdateStatus.XMODEM_FW_UPDATE_FAILED)
             {
                 /* Update failed */
-                if (fw_type == 1)
+                if (fw_type == DanteFirmwareUpdateHelper.DanteFwFileType.DANTE_FW_CONFIG)
                 {
                     SetText?.Invoke("Dante config firmware update failed!", Color.Red);
                 }
@@ -339,7 +339,7 @@ namespace DalmeTo
                 timeoutTimer.Stop();
 
                 byte[] frame = MinFrameBuilder.GetResetDanteFrame();
-                MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                 System.Threading.Thread.Sleep(1000);
 
@@ -418,14 +418,14 @@ namespace DalmeTo
                     SetText?.Invoke("Getting Audinate firmware version", Color.Black);
 
                     frame = MinFrameBuilder.GetAudinateFwVersionFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                 }
                 else if (File.Header.Protocol == 3)
                 {
                     SetText?.Invoke("Getting DANTE config firmware version ", Color.Black);
 
                     frame = MinFrameBuilder.GetDanteFwVersionFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
                 }
             }
             else
@@ -439,7 +439,7 @@ namespace DalmeTo
                     System.Threading.Thread.Sleep(3000);
 
                     byte[] frame = MinFrameBuilder.GetDanteInfoFrame();
-                    MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
                     return;
                 }
@@ -457,7 +457,7 @@ namespace DalmeTo
 
             byte result = payload[2];
 
-            if (result == 5)
+            if (result == (byte)MinFrameBuilder.MISCCfm_Status.TASK_MISC_NOT_PRESENT)
             {
                 calberenDevice.danteDeviceInfo.present = false;
 
@@ -471,7 +471,7 @@ namespace DalmeTo
             SetText?.Invoke("Getting DANTE device info " , Color.Black);
 
             byte[] frame = MinFrameBuilder.GetDanteInfoFrame();
-            MIN.min_send_frame(ref min.Ctx, 5, frame, (byte)frame.Length);
+            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_MISC, frame, (byte)frame.Length);
 
             SetTimeout(10000.0);
         }

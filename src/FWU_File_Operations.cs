@@ -106,7 +106,7 @@ namespace DalmeTo
                                 fwufile.time_stamp = Util.linkdate2timestamp(fwu_header.high_area.link_date);
                                 // Decided from the low area's size, not its block_count, which
                                 // must already be 0 here.
-                                fwufile.image_type = fwu_header.low_area.size > 0 ? (byte)0 : (byte)1;
+                                fwufile.image_type = fwu_header.low_area.size > 0 ? (byte)ImageType.IMAGE_MAIN : (byte)ImageType.IMAGE_AUX;
                                 fwufile.low_start = fwu_header.low_area.address;
                                 fwufile.low_size = fwu_header.low_area.size;
                                 fwufile.high_start = fwu_header.high_area.address;
@@ -294,7 +294,7 @@ namespace DalmeTo
 
                             fwufile.device_id = fwu_header.high_area.device_id;
                             fwufile.time_stamp = Util.linkdate2timestamp(fwu_header.high_area.link_date);
-                            fwufile.image_type = fwu_header.low_area.size > 0 ? (byte)0 : (byte)1;
+                            fwufile.image_type = fwu_header.low_area.size > 0 ? (byte)ImageType.IMAGE_MAIN : (byte)ImageType.IMAGE_AUX;
                             fwufile.low_start = fwu_header.low_area.address;
                             fwufile.low_size = fwu_header.low_area.size;
                             fwufile.high_start = fwu_header.high_area.address;

@@ -91,7 +91,7 @@ namespace DalmeTo
         {
             // Zero in payload byte 2 means the erase succeeded; any other value sends nothing, and
             // the timeout ends the update.
-            if (payload[2] == 0)
+            if (payload[2] == (byte)MinFrameBuilder.FlashCfm_Status.TASK_FLASH_FLASHIF_OK)
             {
                 FirmwareUpdater.ProgramDataStruct programData = new FirmwareUpdater.ProgramDataStruct();
                 SetText?.Invoke("Programming MCU flash", Color.Black);
@@ -120,7 +120,7 @@ namespace DalmeTo
 
         public void WriteInactiveBankCfmHandler(byte[] payload, int len_payload)
         {
-            if (payload[2] == 0)
+            if (payload[2] == (byte)MinFrameBuilder.FlashCfm_Status.TASK_FLASH_FLASHIF_OK)
             {
                 // The timeout is rearmed before the next chunk is fetched, so each write
                 // confirmation gives the device another 3 s.
@@ -194,7 +194,7 @@ namespace DalmeTo
 
         public void FlipFlashBanksCfmHandler(byte[] payload, int len_payload)
         {
-            if (payload[2] == 0)
+            if (payload[2] == (byte)MinFrameBuilder.FlashCfm_Status.TASK_FLASH_FLASHIF_OK)
             {
                 ReportProgress?.Invoke(100, 2);
                 SetText?.Invoke("Resetting device", Color.Black);

@@ -193,7 +193,7 @@ namespace DalmeTo
                         if (payload[4] == 0)
                         {
                             byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
-                            MIN.min_send_frame(ref min.Ctx, 1, d, (byte)d.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_ENABLE;
                         }
                         else
@@ -234,7 +234,7 @@ namespace DalmeTo
                                 {
                                     fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_ENABLE;
                                     d = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
-                                    MIN.min_send_frame(ref min.Ctx, 1, d, (byte)d.Length);
+                                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
                                 }
                             }
                         }
@@ -279,10 +279,10 @@ namespace DalmeTo
                             // below 48 are main images and 48 or above are aux images, the same
                             // split used to pick the slot below.
                             if (fwuUpdateState == FwuUpdateState.FWU_UPDATE_STATE_INFO && 
-                                (fwufile.image_type == 0 && infoId < 48 || fwufile.image_type == 1 && infoId >= 48))
+                                (fwufile.image_type == (byte)ImageType.IMAGE_MAIN && infoId < 48 || fwufile.image_type == (byte)ImageType.IMAGE_AUX && infoId >= 48))
                             {
                                 byte[] u1 = MinFrameBuilder.GetRtxFwuUpdateReqFrame(DeviceNr, infoId);
-                                MIN.min_send_frame(ref min.Ctx, 1, u1, (byte)u1.Length);
+                                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
                                 fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_START;
                                 break;
                             }
@@ -307,7 +307,7 @@ namespace DalmeTo
                         {
                             SetText?.Invoke("RTX firmware is up to date", System.Drawing.Color.Black);
                             byte[] u2 = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0x07);
-                            MIN.min_send_frame(ref min.Ctx, 1, u2, (byte)u2.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u2, (byte)u2.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_END;
                             fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_END;
                             timeoutTimer.Stop();
@@ -318,7 +318,7 @@ namespace DalmeTo
                             // When the stamps differ, this asks for the update with device 0 and
                             // info id 0xff on every notify message that is not an exact match.
                             byte[] u1 = MinFrameBuilder.GetRtxFwuUpdateReqFrame(0x00, 0xff);
-                            MIN.min_send_frame(ref min.Ctx, 1, u1, (byte)u1.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
                         }
 
                         break;
@@ -330,14 +330,14 @@ namespace DalmeTo
                         if (fwuProbeState == FwuProbeState.FWU_PROBE_STATE_INFO)
                         {
                             byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
-                            MIN.min_send_frame(ref min.Ctx, 1, d, (byte)d.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_DISABLE;
                         }
 
                         if (fwuUpdateState == FwuUpdateState.FWU_UPDATE_STATE_INFO)
                         {
                             byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
-                            MIN.min_send_frame(ref min.Ctx, 1, d, (byte)d.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
                             fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_DISABLE;
                         }
 
@@ -372,7 +372,7 @@ namespace DalmeTo
                         // in file order.
                         var response = MinFrameBuilder.GetRtxFwuUpdateResFrame(DeviceNr, block, 20, fwufile.block_count, updateBlock);
 
-                        MIN.min_send_frame(ref min.Ctx, 1, response, (byte)response.Length);
+                        MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, response, (byte)response.Length);
 
                         fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_CHECKING;
 
@@ -403,7 +403,7 @@ namespace DalmeTo
 
                         byte[] u1 = MinFrameBuilder.GetRtxFwuGetBlockResFrame(DeviceNr, startAddr, startReqAddr, act_size, block);
 
-                        MIN.min_send_frame(ref min.Ctx, 1, u1, (byte)u1.Length);
+                        MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
 
                         // Progress is counted at the end of the data just sent. The first block
                         // message only switches the state to writing and always reports, and later
@@ -498,7 +498,7 @@ namespace DalmeTo
                         if (crcs != null)
                         {
                             byte[] response = MinFrameBuilder.GetRtxFwuCrc32ResFrame(DeviceNr, startAddr, crc_addr, (byte)i, crcs);
-                            MIN.min_send_frame(ref min.Ctx, 1, response, (byte)response.Length);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, response, (byte)response.Length);
                         }
 
                         // The next checksum request carries on from the address after the last
@@ -570,7 +570,7 @@ namespace DalmeTo
                         // messages.
                         byte mode = payload[6];
                         startTotalAddr = BitConverter.ToUInt32(payload, 11);
-                        if (mode == 2)     // Device is erasing
+                        if (mode == (byte)ApiFwuProgressType.AFP_ERASING)     // Device is erasing
                         {
                             // Erasing means the device will be rewritten, so the checksum walk
                             // starts again from the first block and has to reach the end again.
@@ -591,7 +591,7 @@ namespace DalmeTo
 
             if (dev != null && file != null)
             {
-                if (file.image_type == 0)
+                if (file.image_type == (byte)ImageType.IMAGE_MAIN)
                 {
                     if (dev.device_id[0] == 0)
                     {
@@ -630,7 +630,7 @@ namespace DalmeTo
                     }
                 }
 
-                if (file.image_type == 1)
+                if (file.image_type == (byte)ImageType.IMAGE_AUX)
                 {
                     if (dev.device_id[1] == 0)
                     {
@@ -758,7 +758,7 @@ namespace DalmeTo
             // Setting features is the first step of the probe. Its confirm sends the enable
             // request that starts the state machine in the handler.
             byte[] data = MinFrameBuilder.GetRtxFwuSetFeatureReqFrame(1);
-            MIN.min_send_frame(ref min.Ctx, 1, data, (byte)data.Length);
+            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, data, (byte)data.Length);
 
             SetText?.Invoke("RTX update started", System.Drawing.Color.Black);
             ReportProgress?.Invoke(10, 2);

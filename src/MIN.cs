@@ -266,16 +266,16 @@ namespace DalmeTo
         #endregion
 
         /// <summary>
-        /// The ctx argument is the port number stored in Ctx. The callbacks are registered after
+        /// The port number is stored in Ctx. The callbacks are registered after
         /// the context is initialised and replace those of any earlier MIN instance.
         /// </summary>
-        public MIN(MinTxByteCallback minTxByteCallback, MinTxFinishedCallback minTxFinishedCallback, byte ctx)
+        public MIN(MinTxByteCallback minTxByteCallback, MinTxFinishedCallback minTxFinishedCallback, byte port)
         {
             // This leaves the instance with no handler bound, so no reply is routed until a caller
             // assigns one.
             ClearAllHandlers();
 
-            min_init_context(ref Ctx, ctx);
+            min_init_context(ref Ctx, port);
 
             MinTxCb = minTxByteCallback;
             MinTxFinishedCb = minTxFinishedCallback;

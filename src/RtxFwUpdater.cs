@@ -192,8 +192,8 @@ namespace DalmeTo
                         // image.
                         if (payload[4] == 0)
                         {
-                            byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
-                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
+                            byte[] frame = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_ENABLE;
                         }
                         else
@@ -204,7 +204,7 @@ namespace DalmeTo
                     }
                 case (short)FwuPrimitives.API_FWU_ENABLE_CFM:
                     {
-                        byte[] d;
+                        byte[] frame;
                         status = payload[4];
                         if (status == 0 && fwuProbeState == FwuProbeState.FWU_PROBE_STATE_ENABLE)
                         {
@@ -233,8 +233,8 @@ namespace DalmeTo
                                 else
                                 {
                                     fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_ENABLE;
-                                    d = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
-                                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
+                                    frame = MinFrameBuilder.GetRtxFwuEnableReqFrame(1, 0x07);
+                                    MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                                 }
                             }
                         }
@@ -281,8 +281,8 @@ namespace DalmeTo
                             if (fwuUpdateState == FwuUpdateState.FWU_UPDATE_STATE_INFO && 
                                 (fwufile.image_type == (byte)ImageType.IMAGE_MAIN && infoId < 48 || fwufile.image_type == (byte)ImageType.IMAGE_AUX && infoId >= 48))
                             {
-                                byte[] u1 = MinFrameBuilder.GetRtxFwuUpdateReqFrame(DeviceNr, infoId);
-                                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
+                                byte[] frame = MinFrameBuilder.GetRtxFwuUpdateReqFrame(DeviceNr, infoId);
+                                MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                                 fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_START;
                                 break;
                             }
@@ -306,8 +306,8 @@ namespace DalmeTo
                         if (fwufile.time_stamp == fwu_device.time_stamp[fwufile.image_type])
                         {
                             SetText?.Invoke("RTX firmware is up to date", System.Drawing.Color.Black);
-                            byte[] u2 = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0x07);
-                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u2, (byte)u2.Length);
+                            byte[] frame = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0x07);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_END;
                             fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_END;
                             timeoutTimer.Stop();
@@ -317,8 +317,8 @@ namespace DalmeTo
                         {
                             // When the stamps differ, this asks for the update with device 0 and
                             // info id 0xff on every notify message that is not an exact match.
-                            byte[] u1 = MinFrameBuilder.GetRtxFwuUpdateReqFrame(0x00, 0xff);
-                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
+                            byte[] frame = MinFrameBuilder.GetRtxFwuUpdateReqFrame(0x00, 0xff);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                         }
 
                         break;
@@ -329,15 +329,15 @@ namespace DalmeTo
                         // session. The disable confirm that follows checks the file.
                         if (fwuProbeState == FwuProbeState.FWU_PROBE_STATE_INFO)
                         {
-                            byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
-                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
+                            byte[] frame = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                             fwuProbeState = FwuProbeState.FWU_PROBE_STATE_DISABLE;
                         }
 
                         if (fwuUpdateState == FwuUpdateState.FWU_UPDATE_STATE_INFO)
                         {
-                            byte[] d = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
-                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, d, (byte)d.Length);
+                            byte[] frame = MinFrameBuilder.GetRtxFwuEnableReqFrame(0, 0);
+                            MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
                             fwuUpdateState = FwuUpdateState.FWU_UPDATE_STATE_DISABLE;
                         }
 
@@ -401,9 +401,9 @@ namespace DalmeTo
                             }
                         }
 
-                        byte[] u1 = MinFrameBuilder.GetRtxFwuGetBlockResFrame(DeviceNr, startAddr, startReqAddr, act_size, block);
+                        byte[] frame = MinFrameBuilder.GetRtxFwuGetBlockResFrame(DeviceNr, startAddr, startReqAddr, act_size, block);
 
-                        MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, u1, (byte)u1.Length);
+                        MIN.min_send_frame(ref min.Ctx, (byte)MinFrameBuilder.taskIDs.TASK_RTX, frame, (byte)frame.Length);
 
                         // Progress is counted at the end of the data just sent. The first block
                         // message only switches the state to writing and always reports, and later
